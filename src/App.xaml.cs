@@ -179,11 +179,15 @@ namespace AutomationProject
             if (!isPs)
                 return (FullPrompt, "", "");
             
-            // "command?:" is tried first. If only "command:" is found, the same offset still
-            // points at the start of the marker.
+            // "command?:" is tried first, then "command:". The skip below is the length of the
+            // marker that matched.
             int commandIdx = FullPrompt.IndexOf("command?:");
+            int markerLength = "command?:".Length;
             if (commandIdx == -1)
+            {
                 commandIdx = FullPrompt.IndexOf("command:");
+                markerLength = "command:".Length;
+            }
                 
             if (commandIdx == -1)
             {
@@ -205,10 +209,7 @@ namespace AutomationProject
                 return (FullPrompt, "", "");
             }
             
-            // The skip is always the length of "command?:" (9), even when "command:" (8) matched.
-            // For "command: ls" the skip therefore lands on "l", and the following lines rely on
-            // this.
-            int cmdStart = commandIdx + "command?:".Length;
+            int cmdStart = commandIdx + markerLength;
 
             // Returns early when the marker ends the string, so the Substring calls below never
             // start past the end.

@@ -27,11 +27,11 @@ namespace AutomationProject
         private readonly MainWindow _mainWindow;
         
         // per-session connection registry
-        private readonly Dictionary<string, StreamWriter> _connections = new();
         /// <summary>
-        /// The registry is written from several client handler tasks and read from the UI thread
-        /// without a lock.
+        /// The registry is written from several client handler tasks and read from the UI thread,
+        /// so it is a ConcurrentDictionary.
         /// </summary>
+        private readonly ConcurrentDictionary<string, StreamWriter> _connections = new();
         private CancellationTokenSource? _cts;
         private Task? _serverTask;
 
@@ -140,9 +140,15 @@ namespace AutomationProject
                 {
                     _mainWindow.WriteToDebugLog($"Pipe server error: {ex.Message}");
                     // This delay keeps a failure that repeats on every attempt from spinning the
-                    // loop. If cancellation happens during the delay it throws
-                    // OperationCanceledException, which is not caught here.
-                    await Task.Delay(1000, cancellationToken);
+                    // loop. Cancellation during the delay ends the loop like cancellation above.
+                    try
+                    {
+                        await Task.Delay(1000, cancellationToken);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        break;
+                    }
                 }
             }
         }
@@ -231,9 +237,9 @@ namespace AutomationProject
                 // Clean up this connection only (other extensions may still be connected)
                 if (currentSessionId != null)
                 {
-                    // This removes the session key even if another connection has since registered
-                    // the same windowId, which drops that other writer as well.
-                    _connections.Remove(currentSessionId);
+                    // The entry is removed only while it still holds this connection's writer, so
+                    // a newer connection that has since registered the same windowId stays.
+                    _connections.TryRemove(KeyValuePair.Create(currentSessionId, writer!));
                     _mainWindow.WriteToDebugLog($"Removed pipe connection for session: {currentSessionId}");
                 }
                 reader?.Dispose();
