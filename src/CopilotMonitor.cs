@@ -11,7 +11,6 @@ namespace AutomationProject
     {
         private readonly ExtensionBridge _bridge;
         private bool _isMonitoring;
-        private string _buttonColor = "#337ACC";
 
         public CopilotMonitor(ExtensionBridge bridge, string? sessionId)
         {
@@ -42,7 +41,7 @@ namespace AutomationProject
         }
 
         /// <summary>Colour of the extension's button for this window, as a hex string.</summary>
-        public string ButtonColor => _buttonColor;
+        public string ButtonColor { get; private set; } = "#337ACC";
 
         public void StartMonitoring()
         {
@@ -84,7 +83,7 @@ namespace AutomationProject
 
         public void SetButtonColor(string color)
         {
-            _buttonColor = color;
+            ButtonColor = color;
             OnPropertyChanged(nameof(ButtonColor));
         }
 
