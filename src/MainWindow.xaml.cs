@@ -41,11 +41,12 @@ namespace AutomationProject
         /// <summary>Adds or updates the monitor of a Copilot chat window reported by the extension.</summary>
         public void RegisterWorkspace(string path, int pid, string? windowId, string? workspaceName, int ppid, bool autoStartMonitoring, bool hasExecutablePath)
         {
-            var monitor = _monitors.FirstOrDefault(m => m.SessionId == windowId) ?? new CopilotMonitor(_extensionBridge, windowId);
+            var existing = _monitors.FirstOrDefault(m => m.SessionId == windowId);
+            var monitor = existing ?? new CopilotMonitor(_extensionBridge, windowId);
             monitor.FolderPath = path;
             monitor.ProcessId = pid;
             monitor.WorkspaceName = string.IsNullOrEmpty(workspaceName) ? Path.GetFileName(path) : workspaceName;
-            if (!_monitors.Contains(monitor))
+            if (existing == null)
                 _monitors.Add(monitor);
             if (autoStartMonitoring && !monitor.IsMonitoring)
                 monitor.StartMonitoring();
