@@ -111,12 +111,15 @@ namespace AutomationProject
         {
             while (!cancellationToken.IsCancellationRequested)
             {
+                // Until it is handed to HandleClient, the loop disposes the pipe when the wait is
+                // cancelled or fails.
+                NamedPipeServerStream? pipeServer = null;
                 try
                 {
                     // A new server instance is created for every connection, with
                     // MaxAllowedServerInstances, so several extension windows can be connected at
                     // the same time.
-                    var pipeServer = new NamedPipeServerStream(
+                    pipeServer = new NamedPipeServerStream(
                         PIPE_NAME,
                         PipeDirection.InOut,
                         NamedPipeServerStream.MaxAllowedServerInstances,
@@ -134,10 +137,12 @@ namespace AutomationProject
                 }
                 catch (OperationCanceledException)
                 {
+                    pipeServer?.Dispose();
                     break;
                 }
                 catch (Exception ex)
                 {
+                    pipeServer?.Dispose();
                     _mainWindow.WriteToDebugLog($"Pipe server error: {ex.Message}");
                     // This delay keeps a failure that repeats on every attempt from spinning the
                     // loop. Cancellation during the delay ends the loop like cancellation above.
