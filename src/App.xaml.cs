@@ -192,18 +192,17 @@ namespace AutomationProject
             if (commandIdx == -1)
             {
                 // Support single backtick code blocks.
-                int ds1 = FullPrompt.IndexOf('`');
-                if (ds1 >= 0)
+                int backtickStart = FullPrompt.IndexOf('`');
+                if (backtickStart >= 0)
                 {
                     // A single backtick without a closing one falls through and returns the whole
                     // text as the prefix. Only the first pair of backticks is used.
-                    int de1 = FullPrompt.IndexOf('`', ds1 + 1);
-                    if (de1 >= 0)
+                    int backtickEnd = FullPrompt.IndexOf('`', backtickStart + 1);
+                    if (backtickEnd >= 0)
                     {
-                        string ds1p = FullPrompt.Substring(0, ds1);
-                        string ds1c = FullPrompt.Substring(ds1 + 1, de1 - ds1 - 1);
-                        string ds1x = FullPrompt.Substring(de1 + 1);
-                        return (ds1p, ds1c, ds1x);
+                        return (FullPrompt.Substring(0, backtickStart),
+                                FullPrompt.Substring(backtickStart + 1, backtickEnd - backtickStart - 1),
+                                FullPrompt.Substring(backtickEnd + 1));
                     }
                 }
                 return (FullPrompt, "", "");
