@@ -49,7 +49,7 @@ namespace AutomationProject
             {
                 try
                 {
-                    var json = System.Text.Json.JsonSerializer.Serialize(new { type = messageType, windowId = sessionId });
+                    var json = JsonSerializer.Serialize(new { type = messageType, windowId = sessionId });
                     // WriteLine ends each JSON message with a newline, which the line-based reader
                     // on the other end relies on.
                     writer.WriteLine(json);
@@ -205,7 +205,7 @@ namespace AutomationProject
                         // Peek at the JSON to extract the windowId for connection registry
                         try
                         {
-                            var peek = System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(line);
+                            var peek = JsonSerializer.Deserialize<JsonElement>(line);
                             if (peek.TryGetProperty("windowId", out var widProp))
                             {
                                 string? wid = widProp.GetString();
@@ -262,7 +262,7 @@ namespace AutomationProject
         {
             try
             {
-                var message = System.Text.Json.JsonSerializer.Deserialize<ExtensionMessage>(json);
+                var message = JsonSerializer.Deserialize<ExtensionMessage>(json);
                 if (message == null) return;
 
                 if (message.type == "workspace")
